@@ -1,4 +1,3 @@
-using Autodesk.Das.Shared.Models.Constants;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

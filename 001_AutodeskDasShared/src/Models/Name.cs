@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Autodesk.Das.Shared.Extensions;
 
 namespace Autodesk.Das.Shared.Models
 {

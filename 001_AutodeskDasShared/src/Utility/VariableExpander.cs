@@ -183,7 +183,7 @@ namespace Autodesk.Das.Shared.Utility
         }
         #endregion
 
-        private VariableExpander(IContext context)
+        public VariableExpander(IContext context)
         {
             // Category names are the words allowed before the index or action in a placeholder.
             // The keys of each Actions map are the allowed action names.
@@ -266,9 +266,18 @@ namespace Autodesk.Das.Shared.Utility
         public static string ExpandVariables(IContext context, string content)
         {
             // A new expander is built per call because its categories close over this context.
-            var expander = new VariableExpander(context);
+            return new VariableExpander(context).ExpandVariables(content);
+        }
+
+        /// <summary>
+        /// Expands given string based variables defined in this expander's context
+        /// </summary>
+        /// <returns>modified input string</returns>
+        /// <param name="content">the string to expand</param>
+        public string ExpandVariables(string content)
+        {
             var sb = new StringBuilder();
-            var newContent = expander.Expand(content, sb);
+            var newContent = Expand(content, sb);
 
             // Collects every placeholder error first and then throws them all together, one per
             // line.
