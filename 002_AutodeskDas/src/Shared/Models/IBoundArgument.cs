@@ -1,4 +1,3 @@
-using Autodesk.Das.Shared.Models.Descriptions;
 using Newtonsoft.Json;
 
 namespace Autodesk.Das.Shared.Models

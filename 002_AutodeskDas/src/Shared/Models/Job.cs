@@ -91,8 +91,7 @@ public class Job
                         eval.Optional,
                         false,
                         false,
-                        (Multipart?)null,
-                        (string?)null));
+                        (Multipart?)null));
             }
         });
         Traverse(references);

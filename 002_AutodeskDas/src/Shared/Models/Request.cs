@@ -1,4 +1,3 @@
-using Autodesk.Das.Shared.Models.ErrorReporting;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using Autodesk.Das.Shared.Models.ErrorReporting;
 using Autodesk.Das.Shared.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -3,7 +3,7 @@ namespace Autodesk.Das.Shared.Models
 {
     /// <summary>
     /// Serialized as the EnumMember strings, not numbers. Ongoing states are negative, Cancelled is
-    /// 1, failures run 101 to 105 and Success is 256.
+    /// 1, failures run 101 to 106 and Success is 256.
     /// </summary>
     [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     public enum Status
@@ -24,6 +24,8 @@ namespace Autodesk.Das.Shared.Models
         FailedUpload = 104,
         [System.Runtime.Serialization.EnumMember(Value = "failedUploadOptional")] 
         FailedUploadOptional = 105,
+        [System.Runtime.Serialization.EnumMember(Value = "failed")]
+        Failed = 106,
         [System.Runtime.Serialization.EnumMember(Value = "success")]
         Success = 256,
     }

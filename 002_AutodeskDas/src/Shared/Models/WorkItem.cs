@@ -1,5 +1,4 @@
 using Autodesk.Das.Shared.Models.DesignAutomation;
-using Autodesk.Das.Shared.Models.ErrorReporting;
 using Autodesk.Das.Shared.Utility;
 using Newtonsoft.Json;
 using System;

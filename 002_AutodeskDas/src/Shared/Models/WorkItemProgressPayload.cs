@@ -1,5 +1,4 @@
 using Autodesk.Das.Shared.Models.DesignAutomation;
-using Autodesk.Das.Shared.Models.ErrorReporting;
 using Newtonsoft.Json;
 
 namespace Autodesk.Das.Shared.Models
