@@ -12,6 +12,11 @@ namespace Autodesk.Das.Local
         public TimeSpan JobTimeout { get; set; } = TimeSpan.FromMinutes(10);
         public string EngineFolder { get; set; } = string.Empty;
         public string JobsRootFolder { get; set; } = string.Empty;
+        /// <summary>
+        /// Activity definitions, one JSON file per activity named after its full id, such as
+        /// Local.Upper+prod.json.
+        /// </summary>
+        public string ActivitiesFolder { get; set; } = Path.Combine(AppContext.BaseDirectory, "Activities");
         public string JobRootRootFolder => Path.Combine(Path.GetTempPath(), ".das.local.jobsroot");
         /// <summary>
         /// Defaults to on when a debugger is attached at construction time.
