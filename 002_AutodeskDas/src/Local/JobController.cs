@@ -232,8 +232,7 @@ namespace Autodesk.Das.Local
                 else if (running.TryGetValue(id, out var runningEntry))
                 {
                     // The job's own run reports the cancelled status once its process is stopped.
-                    runningEntry.CancelStatus = Status.Cancelled;
-                    runningEntry.Cancellation.Cancel();
+                    Stop(runningEntry, Status.Cancelled);
                     return;
                 }
             }
@@ -256,8 +255,7 @@ namespace Autodesk.Das.Local
                 queued.RemoveAll(dropped.Contains);
                 foreach (var entry in running.Values.Where(e => e.Job.WebSocket == socket))
                 {
-                    entry.CancelStatus = Status.Cancelled;
-                    entry.Cancellation.Cancel();
+                    Stop(entry, Status.Cancelled);
                 }
             }
             foreach (var entry in dropped)
@@ -310,10 +308,18 @@ namespace Autodesk.Das.Local
                 if (!entry.Cancellation.IsCancellationRequested && now - entry.Started > options.JobTimeout)
                 {
                     logger.LogWarning("Job {Id} ran longer than {JobTimeout}: stopping it.", entry.Job.Job.Id, options.JobTimeout);
-                    entry.CancelStatus = Status.FailedLimitProcessingTime;
-                    entry.Cancellation.Cancel();
+                    Stop(entry, Status.FailedLimitProcessingTime);
                 }
             }
+        }
+
+        /// <summary>
+        /// Stops a running job; its run then reports the given status.
+        /// </summary>
+        private static void Stop(JobEntry entry, Status status)
+        {
+            entry.CancelStatus = status;
+            entry.Cancellation.Cancel();
         }
 
         /// <summary>

@@ -14,6 +14,11 @@ public class LocalService : IDisposable
     // A safety net for a service that stops answering, not a measure of any test.
     public static readonly TimeSpan Patience = TimeSpan.FromSeconds(60);
 
+    /// <summary>
+    /// Settings that make the stand-in engine wait long enough to be cancelled or timed out.
+    /// </summary>
+    public const string SlowSettings = """{ "ENGINE_DELAY": { "value": "60", "isEnvironmentVariable": true } }""";
+
     public Process Process { get; }
     public string Root { get; } = Directory.CreateTempSubdirectory("das-local-").FullName;
     public string ActivitiesFolder => Path.Combine(Root, "activities");

@@ -7,7 +7,6 @@ namespace Autodesk.Das.Local.Tests;
 /// </summary>
 public class LocalServiceTests : IClassFixture<DefaultLocalService>
 {
-    private const string Slow = """{ "ENGINE_DELAY": { "value": "60", "isEnvironmentVariable": true } }""";
     private readonly LocalService service;
 
     public LocalServiceTests(DefaultLocalService service)
@@ -71,7 +70,7 @@ public class LocalServiceTests : IClassFixture<DefaultLocalService>
     [Fact]
     public async Task DuplicateIdIsRefused()
     {
-        var activity = service.WriteEngineActivity("Local.SlowDuplicate+prod", Slow);
+        var activity = service.WriteEngineActivity("Local.SlowDuplicate+prod", LocalService.SlowSettings);
         using var client = await service.ConnectAsync();
         await client.SendAsync(service.Post("c1", "twice", activity));
         Assert.Equal("pending", (string)(await client.ReceiveAsync())["data"]["status"]);
@@ -89,7 +88,7 @@ public class LocalServiceTests : IClassFixture<DefaultLocalService>
     [Fact]
     public async Task CancellingARunningJobStopsIt()
     {
-        var activity = service.WriteEngineActivity("Local.Slow+prod", Slow);
+        var activity = service.WriteEngineActivity("Local.Slow+prod", LocalService.SlowSettings);
         using var client = await service.ConnectAsync();
         await client.SendAsync(service.Post("c1", "slow1", activity));
         Assert.Equal("pending", (string)(await client.ReceiveAsync())["data"]["status"]);
@@ -130,7 +129,7 @@ public class LocalServiceOptionsTests
     public async Task JobRunningLongerThanJobTimeoutIsStopped()
     {
         using var service = new LocalService("--JobTimeout", "00:00:01");
-        var activity = service.WriteEngineActivity("Local.Slow+prod", """{ "ENGINE_DELAY": { "value": "60", "isEnvironmentVariable": true } }""");
+        var activity = service.WriteEngineActivity("Local.Slow+prod", LocalService.SlowSettings);
         using var client = await service.ConnectAsync();
         await client.SendAsync(service.Post("c1", "late", activity));
         Assert.Equal("Status:failedLimitProcessingTime", (await client.ReceiveUntilDoneAsync("late")).Last());
@@ -141,7 +140,7 @@ public class LocalServiceOptionsTests
     {
         using var service = new LocalService("--MaxParallelism", "1", "--PrioritySchedulingFlag", "true");
         File.WriteAllText(service.PathOf("in.txt"), "text\n");
-        var slow = service.WriteEngineActivity("Local.Slow+prod", """{ "ENGINE_DELAY": { "value": "60", "isEnvironmentVariable": true } }""");
+        var slow = service.WriteEngineActivity("Local.Slow+prod", LocalService.SlowSettings);
         using var client = await service.ConnectAsync();
         await client.SendAsync(service.Post("c1", "blocker", slow));
         await client.SendAsync(service.Post("c1", "low", "Local.Upper+prod", priority: 0));
@@ -185,7 +184,7 @@ public class LocalServiceOptionsTests
     {
         using var service = new LocalService("--AutoWorkItemCancellation", "true");
         File.WriteAllText(service.PathOf("in.txt"), "text\n");
-        var slow = service.WriteEngineActivity("Local.Slow+prod", """{ "ENGINE_DELAY": { "value": "60", "isEnvironmentVariable": true } }""");
+        var slow = service.WriteEngineActivity("Local.Slow+prod", LocalService.SlowSettings);
         using (var first = await service.ConnectAsync())
         {
             await first.SendAsync(service.Post("c1", "orphan", slow));
