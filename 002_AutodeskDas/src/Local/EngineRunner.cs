@@ -10,7 +10,8 @@ using System.Threading.Tasks;
 namespace Autodesk.Das.Local
 {
     /// <summary>
-    /// Runs a job's command through the system shell, registered with the child process manager.
+    /// Runs a job's command, registered with the child process manager: on Windows the program that the
+    /// command names first, with the rest as its arguments; elsewhere through the system shell.
     /// </summary>
     internal class EngineRunner : IRunCommand
     {
@@ -42,8 +43,16 @@ namespace Autodesk.Das.Local
             };
             if (OperatingSystem.IsWindows())
             {
-                startInfo.FileName = "cmd.exe";
-                startInfo.Arguments = "/c " + arguments.Command;
+                // The engine's program is started itself, so that its own handle is suspended and put into the job object.
+                var command = arguments.Command;
+                var quoted = command.StartsWith('"');
+                var end = quoted ? command.IndexOf('"', 1) : command.IndexOf(' ');
+                if (end < 0)
+                {
+                    end = command.Length;
+                }
+                startInfo.FileName = quoted ? command[1..end] : command[..end];
+                startInfo.Arguments = end < command.Length ? command[(end + 1)..] : string.Empty;
             }
             else
             {
