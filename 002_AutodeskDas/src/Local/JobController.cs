@@ -155,23 +155,18 @@ namespace Autodesk.Das.Local
         }
 
         /// <summary>
-        /// Stops every running engine process, disposes the jobs and removes the jobs folder.
+        /// Stops every running engine process and removes the jobs folder, which holds every
+        /// job's working folder.
         /// </summary>
         public void Cleanup()
         {
-            List<JobEntry> jobs;
             lock (sync)
             {
-                jobs = queued.Concat(running.Values).ToList();
                 queued.Clear();
                 foreach (var entry in running.Values)
                 {
                     entry.Cancellation.Cancel();
                 }
-            }
-            foreach (var entry in jobs)
-            {
-                entry.Job.Dispose();
             }
             JobEnvironmentCleanerFactory.Create(options.JobsRootFolder, logger).Cleanup();
         }
