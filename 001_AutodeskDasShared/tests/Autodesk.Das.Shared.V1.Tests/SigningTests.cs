@@ -79,5 +79,12 @@ public class AWS4SignerTests
         var key = Hmac(Hmac(Hmac(Hmac(Encoding.UTF8.GetBytes("AWS4SECRET"), date), "us-east-1"), "s3"), "aws4_request");
         var signature = Convert.ToHexString(Hmac(key, stringToSign)).ToLowerInvariant();
         Assert.Equal($"AWS4-HMAC-SHA256 Credential=AKID/{scope}, SignedHeaders=host;x-amz-date, Signature={signature}", header);
+
+        // A valueless parameter is signed as "name=", and names are encoded and sorted as encoded.
+        var query = new HttpRequestMessage(HttpMethod.Get, "https://bucket.example.com/?uploads&key name=1&a0=3&a:b=2");
+        signer.ComputeSignature("AKID", "SECRET", query, null);
+#pragma warning disable CS0618
+        Assert.Equal("a%3Ab=2&a0=3&key%20name=1&uploads=", ((string)query.Properties[AWS4SignerForAuthorizationHeader.CanonicalStringKey]).Split("\\n")[2]);
+#pragma warning restore CS0618
     }
 }

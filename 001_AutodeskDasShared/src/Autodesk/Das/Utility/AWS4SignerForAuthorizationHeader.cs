@@ -79,19 +79,20 @@ namespace Autodesk.Das.Utility
                 // canonicalize the QueryString that is sorted
                 var nameValueCollection = HttpUtility.ParseQueryString(message.RequestUri.Query);
                 var canonicalQueryStringBuilder = new StringBuilder();
-                var keys = nameValueCollection.AllKeys;
-                // Ordinal sort orders keys by character code, so "B" comes before "a";
-                // culture-aware sorting would change the canonical string.
-                Array.Sort(keys, StringComparer.Ordinal);
-                foreach (var key in keys)
+                // ParseQueryString lists a parameter without a value ("?acl") under the null key, so
+                // its text is the name, with an empty value. Names and values are both encoded, and
+                // each value of a repeated name is its own pair.
+                var parameters = nameValueCollection.AllKeys.SelectMany(key => nameValueCollection.GetValues(key)
+                    .Select(value => key == null ? (Name: UrlEncode(value, false), Value: string.Empty) : (Name: UrlEncode(key, false), Value: UrlEncode(value, false))));
+                // Ordinal sort of the encoded names, then values, orders them by character code, so "B"
+                // comes before "a"; culture-aware sorting would change the canonical string.
+                foreach (var parameter in parameters.OrderBy(p => p.Name, StringComparer.Ordinal).ThenBy(p => p.Value, StringComparer.Ordinal))
                 {
                     if (canonicalQueryStringBuilder.Length > 0)
                     {
                         canonicalQueryStringBuilder.Append("&");
                     }
-                    // Only values are encoded here; keys are appended as ParseQueryString decoded
-                    // them.
-                    canonicalQueryStringBuilder.AppendFormat("{0}={1}", key, UrlEncode(nameValueCollection[key], false));
+                    canonicalQueryStringBuilder.AppendFormat("{0}={1}", parameter.Name, parameter.Value);
                 }
                 canonicalQueryParameters = canonicalQueryStringBuilder.ToString();
             }
