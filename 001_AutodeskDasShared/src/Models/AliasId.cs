@@ -16,7 +16,7 @@ namespace Autodesk.Das.Shared.Models
         public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue,
             JsonSerializer serializer)
         {
-            return AliasId.Parse(reader.Value.ToString());
+            return reader.Value == null ? null : AliasId.Parse(reader.Value.ToString());
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

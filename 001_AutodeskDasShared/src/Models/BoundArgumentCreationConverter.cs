@@ -31,9 +31,8 @@ namespace Autodesk.Das.Shared.Models
             }
             else
             {
-                // For null or other tokens, reader.Value may be null and ToString would then
-                // throw.
-                result = new StringArgument(reader.Value.ToString());
+                // Other tokens keep their text; a JSON null gives a null argument.
+                result = reader.Value == null ? null : new StringArgument(reader.Value.ToString());
             }
 
             return result;

@@ -21,7 +21,7 @@ namespace Autodesk.Das.Shared.Models
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            return CompositeId.Parse(reader.Value.ToString());
+            return CompositeId.Parse(reader.Value?.ToString());
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
@@ -120,7 +120,12 @@ namespace Autodesk.Das.Shared.Models
             Debug.Assert(alias == null || version == null, "We should not have both alias and version.");
             if (version != null)
             {
-                cid = new CompositeId(owner, m.Groups["id"].Value, int.Parse(version));
+                // More digits than an int holds pass the pattern but are no version.
+                if (!int.TryParse(version, out int versionNumber))
+                {
+                    return false;
+                }
+                cid = new CompositeId(owner, m.Groups["id"].Value, versionNumber);
             }
             else
             {

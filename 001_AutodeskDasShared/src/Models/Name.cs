@@ -22,7 +22,7 @@ namespace Autodesk.Das.Shared.Models
         /// Allows 1 to 40 word characters, which in .NET includes Unicode letters, digits and
         /// underscore. "a_1" passes, while "a-1", an empty string and 41 characters fail.
         /// </summary>
-        private static readonly string MatchPattern = @"^[\w]{1,40}$";
+        private static readonly string MatchPattern = @"^[\w]{1,40}\z";
         private static Regex regex = new Regex(MatchPattern);
         private string value;
 

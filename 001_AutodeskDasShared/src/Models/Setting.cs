@@ -43,8 +43,8 @@ namespace Autodesk.Das.Shared.Models
                 }
             }
             // Covers settings written as plain values, such as "x": "abc" or "x": 5, stored as
-            // their string form.
-            return new StringSetting(reader.Value.ToString());
+            // their string form; "x": null gives a null setting.
+            return reader.Value == null ? null : new StringSetting(reader.Value.ToString());
         }
     }
 

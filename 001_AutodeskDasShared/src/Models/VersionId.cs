@@ -14,7 +14,7 @@ namespace Autodesk.Das.Shared.Models
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            return VersionId.Parse(null, (string)reader.Value);
+            return reader.Value == null ? null : VersionId.Parse(null, (string)reader.Value);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
@@ -76,14 +76,15 @@ namespace Autodesk.Das.Shared.Models
             string owner = m.Groups["owner"]?.Value;
             // An owner in the text wins over defaultOwner. With neither, parsing fails.
             owner = string.IsNullOrEmpty(owner) ? defaultOwner : owner;
-            if (owner == null)
+            // More digits than an int holds pass the pattern but are no version.
+            if (owner == null || !Int32.TryParse(m.Groups["version"].Value, out int version))
             {
                 versionId = null;
                 return false;
             }
             else
             {
-                versionId = new VersionId(owner, m.Groups["id"].Value, Int32.Parse(m.Groups["version"].Value));
+                versionId = new VersionId(owner, m.Groups["id"].Value, version);
             }
 
             return true;

@@ -20,13 +20,13 @@ namespace Autodesk.Das.Shared.Utility
         {
             var result = new Dictionary<string, IBoundArgument>();
 
-            // The guard passes when only one side is non-null. With args null the next line
-            // dereferences it.
+            // The guard passes when only one side is non-null. With args null every parameter
+            // is missing its argument.
             if (paramz != null || args != null)
             {
                 // Starts with every argument name and removes the ones claimed by a parameter or a
                 // reserved word. Whatever is left at the end is an error.
-                var extraArgs = new HashSet<string>(args.Select(a => a.Key));
+                var extraArgs = new HashSet<string>(args?.Select(a => a.Key) ?? Enumerable.Empty<string>());
 
                 // associate parameters with matching arguments
                 if (paramz != null)
@@ -36,7 +36,7 @@ namespace Autodesk.Das.Shared.Utility
                         var name = param.Key;
                         var parameter = param.Value;
                         IArgument arg;
-                        if (!args.TryGetValue(name, out arg))
+                        if (args == null || !args.TryGetValue(name, out arg))
                         {
                             // A missing optional parameter is skipped and gets no entry in the
                             // result.
