@@ -79,8 +79,8 @@ public class BackendLimits
             || limitsProcessingTime > maximumProcessingTimeLimits && !isAdmin)
         {
             throw new ArgumentException(
-                nameof(LimitProcessingTimeSec),
-                $"should be positive number less than {maximumProcessingTimeLimits}s.");
+                $"should be positive number less than {maximumProcessingTimeLimits}s.",
+                nameof(LimitProcessingTimeSec));
         }
 
         return new BackendLimits(limitsProcessingTime, LimitTotalUncompressedAppsSizeInMB);

@@ -149,9 +149,12 @@ public class CompositeId
 
         if (version != null)
         {
-            // More digits than int holds pass the pattern but make int.Parse throw
-            // OverflowException.
-            cid = new CompositeId(owner, id!, int.Parse(version));
+            // More digits than int holds pass the pattern but are no version.
+            if (!int.TryParse(version, out int versionNumber))
+            {
+                return false;
+            }
+            cid = new CompositeId(owner, id!, versionNumber);
         }
         else
         {

@@ -35,7 +35,7 @@ public class Name
         return null!;
     }
 
-    private static readonly string MatchPattern = "^[\\w]{1,40}$";
+    private static readonly string MatchPattern = "^[\\w]{1,40}\\z";
     private static Regex regex = new(MatchPattern);
 
     public static implicit operator string(Name name)

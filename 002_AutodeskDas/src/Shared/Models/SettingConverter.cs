@@ -47,8 +47,8 @@ namespace Autodesk.Das.Shared.Models
 			else
 			{
 				// Any non-object token, such as a number or boolean, is turned into its string
-				// form; a JSON null token gives a null Value and throws here.
-				setting = new StringSetting(reader.Value.ToString(), false);
+				// form; a JSON null token gives a null setting.
+				setting = reader.Value == null ? null : new StringSetting(reader.Value.ToString(), false);
 			}
 			return setting;
 		}

@@ -50,14 +50,13 @@ public class VersionId : CompositeId
         var owner = match.Groups["owner"]?.Value;
         owner = string.IsNullOrEmpty(owner) ? defaultOwner : owner;
 
-        if (owner == null)
+        // Up to 40 digits pass the pattern, but anything beyond int range is no version.
+        if (owner == null || !int.TryParse(match.Groups["version"].Value, out int version))
         {
             return false;
         }
 
-        // Up to 40 digits pass the pattern, but anything beyond int range makes int.Parse throw
-        // OverflowException.
-        versionId = new VersionId(owner, match.Groups["id"].Value, int.Parse(match.Groups["version"].Value));
+        versionId = new VersionId(owner, match.Groups["id"].Value, version);
 
         return true;
     }

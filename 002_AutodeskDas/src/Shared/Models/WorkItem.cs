@@ -69,7 +69,7 @@ namespace Autodesk.Das.Shared.Models
 				throw new ArgumentException("Argument must be specified when using 3-legged oauth token.", "Signatures.ActivityId");
 			}
 
-			RSA csp = RSA.Create();
+			using RSA csp = RSA.Create();
 			try
 			{
 				RSAParameters publicKeyParameters = new RSAParameters
