@@ -83,7 +83,7 @@ namespace Autodesk.Das.Utility
                 // its text is the name, with an empty value. Names and values are both encoded, and
                 // each value of a repeated name is its own pair.
                 var parameters = nameValueCollection.AllKeys.SelectMany(key => nameValueCollection.GetValues(key)
-                    .Select(value => key == null ? (Name: UrlEncode(value, false), Value: string.Empty) : (Name: UrlEncode(key, false), Value: UrlEncode(value, false))));
+                    .Select(value => (Name: UrlEncode(key ?? value, false), Value: key == null ? string.Empty : UrlEncode(value, false))));
                 // Ordinal sort of the encoded names, then values, orders them by character code, so "B"
                 // comes before "a"; culture-aware sorting would change the canonical string.
                 foreach (var parameter in parameters.OrderBy(p => p.Name, StringComparer.Ordinal).ThenBy(p => p.Value, StringComparer.Ordinal))
