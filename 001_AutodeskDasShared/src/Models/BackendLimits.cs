@@ -97,7 +97,7 @@ namespace Autodesk.Das.Shared.Models
                 // an admin.
                 if (limitsProcessingTime <= 0 || (limitsProcessingTime > maximumProcessingTimeLimits && !isAdmin))
                 {
-                    throw new ArgumentException($"should be positive number less than {maximumProcessingTimeLimits.ToString()}s.", nameof(LimitProcessingTimeSec));
+                    throw new ArgumentException($"should be positive number less than {maximumProcessingTimeLimits}s.", nameof(LimitProcessingTimeSec));
                 }
                 return new BackendLimits(LimitDownloads, LimitUploads, LimitDownloadSizeMB, LimitUploadSizeMB, limitsProcessingTime, LimitTotalUncompressedAppsSizeInMB);
             }

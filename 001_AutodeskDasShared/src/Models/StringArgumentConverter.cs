@@ -22,8 +22,7 @@ namespace Autodesk.Das.Shared.Models
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             // Writes just the value, so the JSON is "abc" rather than {"value":"abc"}.
-            var str = ((StringArgument)value).Value;
-            writer.WriteValue(str);
+            writer.WriteValue(((StringArgument)value).Value);
             writer.Flush();
         }
     }

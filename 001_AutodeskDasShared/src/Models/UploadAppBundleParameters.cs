@@ -226,7 +226,7 @@ namespace Autodesk.Das.Shared.Models
             {
                 if (keyValuePair.Value != null)
                 {
-                    formData.Add(new StringContent((string)keyValuePair.Value), keyValuePair.Key);
+                    formData.Add(new StringContent(keyValuePair.Value), keyValuePair.Key);
                 }
             }
 

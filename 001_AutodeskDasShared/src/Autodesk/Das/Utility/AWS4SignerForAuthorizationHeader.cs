@@ -70,7 +70,7 @@ namespace Autodesk.Das.Utility
             headerDict.Add(XAmzDate, new List<string> { dateTimeStamp });
 
             var canonicalizedHeaderNames = CanonicalizeHeaderNames(headerDict);
-            var cannonicalizedHeaders = CanonicalizeHeaders(headerDict);
+            var canonicalizedHeaders = CanonicalizeHeaders(headerDict);
             var canonicalQueryParameters = string.Empty;
 
             // if any query string parameters have been supplied, canonicalize them
@@ -112,7 +112,7 @@ namespace Autodesk.Das.Utility
             var payloadHashString = ToHexString(payloadHash);
             // construct the canonical request string to be signed
             var canonicalRequest = CanonicalizeRequest(message.RequestUri, message.Method.Method,
-                canonicalQueryParameters, canonicalizedHeaderNames, cannonicalizedHeaders, payloadHashString);
+                canonicalQueryParameters, canonicalizedHeaderNames, canonicalizedHeaders, payloadHashString);
             logger?.LogDebug(canonicalRequest);
             // Newlines are escaped so the stored value stays on one line when logged or displayed.
             message.Properties[CanonicalStringKey] = canonicalRequest.Replace("\n", "\\n");
@@ -121,7 +121,7 @@ namespace Autodesk.Das.Utility
 
             // create the string we're going to sign using the specific schema e.g. AWS4 and pass in the hashed request along with the
             // time stamp in the header of the request as well as the credential scope string
-            var dateStamp = requestDateTime.ToString(DateStringFormat, CultureInfo.InvariantCulture); ;
+            var dateStamp = requestDateTime.ToString(DateStringFormat, CultureInfo.InvariantCulture);
             // For example "20240115/us-east-1/s3/aws4_request" when Region is us-east-1 and
             // Service is s3.
             var credentialScope = $"{dateStamp}/{Region}/{Service}/{TERMINATOR}";
