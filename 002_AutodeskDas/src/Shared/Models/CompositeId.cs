@@ -142,7 +142,7 @@ public class CompositeId
             return true;
         }
 
-        if (!MatchAndCheck(input, out var id, out string? owner, out string? @alias, out string? version))
+        if (!MatchAndCheck(input, out var id, out string? owner, out string? alias, out string? version))
         {
             return false;
         }

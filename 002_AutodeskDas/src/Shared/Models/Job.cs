@@ -70,28 +70,28 @@ public class Job
     public static IReadOnlyCollection<BoundXrefTreeArgument>? GetBoundReferences(IReadOnlyCollection<XrefTreeArgument>? references)
     {
         // Null gives null, but an empty collection gives an empty list.
-        if (references == default(IReadOnlyCollection<XrefTreeArgument>))
+        if (references == null)
         {
             return null;
         }
         List<BoundXrefTreeArgument> retVal = new();
         var Traverse = new Action<IReadOnlyCollection<XrefTreeArgument>>((inRefs) =>
         {
-            foreach (var eval in inRefs)
+            foreach (var reference in inRefs)
             {
                 // Nested references are bound by recursing, so the result keeps the tree shape.
                 retVal.Add(
                     new(
-                        eval.Url,
-                        eval.Headers,
-                        eval.Verb,
-                        eval.LocalName,
-                        GetBoundReferences(eval.References),
-                        eval.PathInZip,
-                        eval.Optional,
+                        reference.Url,
+                        reference.Headers,
+                        reference.Verb,
+                        reference.LocalName,
+                        GetBoundReferences(reference.References),
+                        reference.PathInZip,
+                        reference.Optional,
                         false,
                         false,
-                        (Multipart?)null));
+                        null));
             }
         });
         Traverse(references);

@@ -40,7 +40,7 @@ public class Name
 
     public static implicit operator string(Name name)
     {
-        if (name == default(Name))
+        if (name == null)
         {
             return null!;
         }

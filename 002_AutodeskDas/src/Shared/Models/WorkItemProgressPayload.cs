@@ -9,7 +9,7 @@ namespace Autodesk.Das.Shared.Models
 	[JsonObject(MemberSerialization.OptIn)]
 	public class WorkItemProgressPayload
 	{
-		[JsonConstructorAttribute]
+		[JsonConstructor]
 		public WorkItemProgressPayload(SimpleId id, string progress)
 		{
 			Id = id;

@@ -40,19 +40,19 @@ namespace Autodesk.Das.Shared.Models
 			Stats = stats;
 		}
 
-		[JsonProperty(PropertyName = "status", Required = Required.Always)]
+		[JsonProperty(PropertyName = StatusProperty, Required = Required.Always)]
 		public Status Status { get; private set; }
 
-		[JsonProperty(PropertyName = "progress", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
+		[JsonProperty(PropertyName = ProgressProperty, Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
 		public string Progress { get; private set; }
 
-		[JsonProperty(PropertyName = "reportUrl", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
+		[JsonProperty(PropertyName = ReportUrlProperty, Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
 		public Uri ReportUrl { get; private set; }
 
-		[JsonProperty(PropertyName = "debugInfoUrl", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
+		[JsonProperty(PropertyName = DebugInfoUrlProperty, Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
 		public Uri DebugInfoUrl { get; private set; }
 
-		[JsonProperty(PropertyName = "stats", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
+		[JsonProperty(PropertyName = StatsProperty, Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
 		public Statistics Stats { get; init; }
 
 		public const string ProgressProperty = "progress";
@@ -147,7 +147,7 @@ namespace Autodesk.Das.Shared.Models
 			[JsonProperty(PropertyName = "timeUploadEnded", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
 			public DateTime? TimeUploadEnded { get; private set; }
 
-			[JsonProperty(PropertyName = "timeFinished", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
+			[JsonProperty(PropertyName = TimeFinishedProperty, Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
 			public DateTime? TimeFinished
 			{
 				get;
