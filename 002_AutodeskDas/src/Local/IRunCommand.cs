@@ -17,6 +17,6 @@ namespace Autodesk.Das.Local
         /// true resumes the job and false suspends it; the bool reports the outcome.
         /// </summary>
         bool SuspendOrResumeJob(SimpleId jobId, bool resume);
-        global::Das.Local.PAL.ProcessState? GetJobProcessState(SimpleId id);
+        ProcessState? GetJobProcessState(SimpleId id);
     }
 }

@@ -60,7 +60,7 @@ namespace Autodesk.Das.Local
         /// </summary>
         public static Priority GetPriority(int priorityInt)
         {
-            return (Priority)Math.Clamp(priorityInt, 0, 2);
+            return (Priority)Math.Clamp(priorityInt, (int)Priority.Low, (int)Priority.High);
         }
 
         public LocalJob(string webSocketConversationId, Job job, IJsonWebSocket socket, int priorityInt, JobControllerOptions jobControllerOptions, ILogger logger)
@@ -117,8 +117,7 @@ namespace Autodesk.Das.Local
             // documented null. If keys repeat, the first match wins.
             try
             {
-                var arg = Job.BoundArguments.First(kv => kv.Key == name);
-                return arg.Value;
+                return Job.BoundArguments.First(kv => kv.Key == name).Value;
             }
             catch (InvalidOperationException)
             {
@@ -157,11 +156,10 @@ namespace Autodesk.Das.Local
         /// <returns>The file path, that holds the contents of the given content.</returns>
         public string GetPathFor(string name, StringArgument arg)
         {
-            var folder = WorkingFolder;
             // The counter is shared by argument and setting files, so names stay unique within
             // this job: input_rvtFile then a setting named cfg_json give arg_0.rvtFile and
             // setting_1.json.
-            var path = Path.Combine(folder, $"arg_{counter++}{GetFileExtension(name)}");
+            var path = Path.Combine(WorkingFolder, $"arg_{counter++}{GetFileExtension(name)}");
             var content = variableExpander.ExpandVariables(arg.Value); //potentially resolve environment vars
             // The expanded text is written, not the raw value. Encoding.UTF8 makes
             // File.WriteAllText write a byte order mark first.
@@ -190,8 +188,7 @@ namespace Autodesk.Das.Local
         /// <returns>The file path that holds the contents of the given content</returns>
         public string GetPathFor(string name, StringSetting setting)
         {
-            var folder = WorkingFolder;
-            var path = Path.Combine(folder, $"setting_{counter++}{GetFileExtension(name)}");
+            var path = Path.Combine(WorkingFolder, $"setting_{counter++}{GetFileExtension(name)}");
             var content = variableExpander.ExpandVariables(setting.Value); //potentially resolve environment vars
             File.WriteAllText(path, content, Encoding.UTF8);
             return path;
@@ -231,7 +228,7 @@ namespace Autodesk.Das.Local
         public string GetPathFor(string name, Job.BoundDownloadableEngine code)
         {
             // Returned with a trailing separator so callers can append a file name directly.
-            return AppendPathSeperator(options.EngineFolder);
+            return AppendPathSeparator(options.EngineFolder);
         }
 
         private VariableExpander variableExpander;
@@ -259,7 +256,7 @@ namespace Autodesk.Das.Local
         /// Adds one separator only when missing: C:\engines becomes C:\engines\ and C:\engines\ is
         /// unchanged. A path ending in the alternate separator still gets the primary one appended.
         /// </summary>
-        private static string AppendPathSeperator(string folder)
+        private static string AppendPathSeparator(string folder)
         {
             return folder.EndsWith(Path.DirectorySeparatorChar) ? folder : $"{folder}{Path.DirectorySeparatorChar}";
         }
